@@ -1,0 +1,11 @@
+/*
+ * Chooses the customer or supplier accounting party for invoice queries.
+ */
+namespace TorleLix.Xml.Documents.XPath.UblInvoice
+{
+	public enum PartyType
+	{
+		Customer,
+		Supplier
+	}
+}
