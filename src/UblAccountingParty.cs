@@ -39,17 +39,17 @@ namespace TorleLix.Xml.Documents.XPath.UblInvoice
 		/// </summary>
 		public List<IBusinessDocumentPartyId> GetIds()
 		{
-			var id1 = SelectPartyId("cbc:EndpointID", BusinessDocumentPartyIdType.CompanyEndpointId);
-			var ids2 = SelectPartyIds("cac:PartyLegalEntity/cbc:CompanyID", BusinessDocumentPartyIdType.LegalCompanyId);
-			var ids3 = SelectPartyIds("cac:PartyIdentification/cbc:ID", BusinessDocumentPartyIdType.PartyId);
-			var ids4 = SelectPartyIds("cac:PartyTaxScheme/cbc:CompanyID", BusinessDocumentPartyIdType.TaxCompanyId);
+			var endpointId = SelectPartyId("cbc:EndpointID", BusinessDocumentPartyIdType.CompanyEndpointId);
+			var legalCompanyIds = SelectPartyIds("cac:PartyLegalEntity/cbc:CompanyID", BusinessDocumentPartyIdType.LegalCompanyId);
+			var partyIds = SelectPartyIds("cac:PartyIdentification/cbc:ID", BusinessDocumentPartyIdType.PartyId);
+			var taxCompanyIds = SelectPartyIds("cac:PartyTaxScheme/cbc:CompanyID", BusinessDocumentPartyIdType.TaxCompanyId);
 
 			var list = new List<IBusinessDocumentPartyId>();
 
-			if (id1 != null) list.Add(id1);
-			if (ids2 != null) list.AddRange(ids2);
-			if (ids3 != null) list.AddRange(ids3);
-			if (ids4 != null) list.AddRange(ids4);
+			if (endpointId != null) list.Add(endpointId);
+			if (legalCompanyIds != null) list.AddRange(legalCompanyIds);
+			if (partyIds != null) list.AddRange(partyIds);
+			if (taxCompanyIds != null) list.AddRange(taxCompanyIds);
 
 			return list;
 		}
@@ -70,11 +70,11 @@ namespace TorleLix.Xml.Documents.XPath.UblInvoice
 		/// </summary>
 		public List<IBusinessDocumentPartyName> GetNames()
 		{
-			var name1 = SelectPartyNames("cac:PartyName/cbc:Name", BusinessDocumentPartyNameType.PartyName);
-			var name2 = SelectPartyName("cac:PartyLegalEntity/cbc:RegistrationName", BusinessDocumentPartyNameType.LegalName);
+			var partyNames = SelectPartyNames("cac:PartyName/cbc:Name", BusinessDocumentPartyNameType.PartyName);
+			var legalName = SelectPartyName("cac:PartyLegalEntity/cbc:RegistrationName", BusinessDocumentPartyNameType.LegalName);
 			var list  = new List<IBusinessDocumentPartyName>();
-			if (name1 != null) list.AddRange(name1);
-			if (name2 != null) list.Add(name2);
+			if (partyNames != null) list.AddRange(partyNames);
+			if (legalName != null) list.Add(legalName);
 			return list;
 		}
 	}
