@@ -14,9 +14,9 @@ namespace TorleLix.Xml.Documents.XPath.UblInvoice
 
 			if (name.LocalName == "Invoice" && name.NamespaceName == "urn:oasis:names:specification:ubl:schema:xsd:Invoice-2")
 			{
-				var v2 = new UblInvoiceV2();
-				v2.Load(xml);
-				return v2;
+				var invoice = new UblInvoiceV2();
+				invoice.Load(xml);
+				return invoice;
 			}
 
 			return null;
