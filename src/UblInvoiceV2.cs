@@ -437,9 +437,9 @@ namespace TorleLix.Xml.Documents.XPath.UblInvoice
 
 		private XElement GetFirstElementOrNull(string xpath)
 		{
-			var element = GetElements(xpath);
-			if (element != null && element.Any())
-				return element.First();
+			var elements = GetElements(xpath);
+			if (elements != null && elements.Any())
+				return elements.First();
 			return null;
 		}
 
@@ -617,8 +617,7 @@ namespace TorleLix.Xml.Documents.XPath.UblInvoice
 		private string GetPartyCompanyId(PartyType type)
 		{
 			var partyType = type.GetUblValue();
-			var id = Evaluate($"string(//cac:Accounting{partyType}Party/cac:Party/cac:PartyLegalEntity/cbc:CompanyID/text())");
-			return id;
+			return Evaluate($"string(//cac:Accounting{partyType}Party/cac:Party/cac:PartyLegalEntity/cbc:CompanyID/text())");
 		}
 
 		/// <summary>
